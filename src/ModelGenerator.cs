@@ -11,6 +11,7 @@ using System.Xml.Linq;
 using System.IO;
 using System.ServiceModel.Description;
 using System.Text.RegularExpressions;
+using Model = JSModelGenerator;
 
 namespace JSModelGenerator
 {
