@@ -1,0 +1,3 @@
+function onLoad() {
+    Form.Attributes.name.setFocus();
+}
