@@ -39,31 +39,28 @@ namespace JSModelGenerator
 
                 if (StartCharacter == arg[0])
                 {
-                    // Only the /name:value form is recognised; "/i:a.jsconfig" gives param "i" and
-                    // value "a.jsconfig". An argument without a colon is reported as invalid.
+                    // "/i:a.jsconfig" gives param "i" and value "a.jsconfig"; an argument without a
+                    // colon, such as "/h", gives param "h" and an empty value.
                     separator = arg.IndexOf(SeparatorCharacter, 1);
 
-                    if (-1 != separator)
-                    {
-                        param = arg.Substring(1, separator - 1);
-                        value = arg.Substring(separator + 1);
+                    param = -1 == separator ? arg.Substring(1) : arg.Substring(1, separator - 1);
+                    value = -1 == separator ? String.Empty : arg.Substring(separator + 1);
 
-                        switch (param.ToUpperInvariant())
-                        {
-                            case "I":
-                                ConfigFile = value;
-                                // continue skips the invalid-argument report below.
-                                continue;
-                            case "P":
-                                this.PromptForCredentials = true;
-                                continue;
-                            case "H":
-                                showhelp = true;
-                                success = false;
-                                // break leaves only the switch; showhelp suppresses the error
-                                // message, but success is still false.
-                                break;
-                        }
+                    switch (param.ToUpperInvariant())
+                    {
+                        case "I":
+                            ConfigFile = value;
+                            // continue skips the invalid-argument report below.
+                            continue;
+                        case "P":
+                            this.PromptForCredentials = true;
+                            continue;
+                        case "H":
+                            showhelp = true;
+                            success = false;
+                            // break leaves only the switch; showhelp suppresses the error
+                            // message, but success is still false.
+                            break;
                     }
                 }
 
