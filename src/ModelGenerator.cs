@@ -58,15 +58,15 @@ namespace JSModelGenerator
                 // JsDirectory ends with a separator, the joined path contains a doubled separator.
                 var filePath = directory + "\\" + entity.FileName;
                 var backupTxtPath = filePath + ".bak";
-                // An existing .bak is never overwritten, so a backup left by an earlier failed run
-                // is the one restored on the next failure. File.Copy throws here, outside the try,
-                // if the script file does not exist, and that ends the whole loop rather than only
-                // this entity.
-                if (!System.IO.File.Exists(backupTxtPath))
-                    System.IO.File.Copy(filePath, backupTxtPath);
 
                 try
                 {
+                    // An existing .bak is never overwritten, so a backup left by an earlier failed run
+                    // is the one restored on the next failure. File.Copy throws if the script file
+                    // does not exist, and only this entity fails.
+                    if (!System.IO.File.Exists(backupTxtPath))
+                        System.IO.File.Copy(filePath, backupTxtPath);
+
                     var txtContent = "";
                     using (var sr = new StreamReader(filePath))
                     {
@@ -76,9 +76,10 @@ namespace JSModelGenerator
                     // regex metacharacters. Singleline lets "." cross newlines, and the greedy
                     // ".*" removes everything from the first START token to the last END token, so
                     // any user script placed between two generated blocks would be removed as
-                    // well. If the tokens are absent, the file text is kept unchanged and a new
-                    // block is appended.
-                    var scriptText = Regex.Replace(txtContent, START_TOKEN + "(.*)" + END_TOKEN, "", RegexOptions.Singleline);
+                    // well. The line breaks before the block go with it, so they don't pile up
+                    // run after run. If the tokens are absent, the file text is kept unchanged and
+                    // a new block is appended.
+                    var scriptText = Regex.Replace(txtContent, "\\s*" + START_TOKEN + "(.*)" + END_TOKEN, "", RegexOptions.Singleline);
                     using (var sw = new StreamWriter(filePath, false))
                     {
                         sw.Write(scriptText);

@@ -59,7 +59,7 @@ namespace JSModelGenerator
 
                 JsConfig config = null;
 
-                using (var stream = File.Open(parameters.ConfigFile, FileMode.Open))
+                using (var stream = File.OpenRead(parameters.ConfigFile))
                 {
                     var serializer = new XmlSerializer(typeof(JsConfig));
                     config = (JsConfig)serializer.Deserialize(stream);

@@ -122,7 +122,9 @@ namespace JSModelGenerator.Tests
             File.WriteAllText(Path.Combine(_folder, "account.js"), "function onLoad() {}");
 
             Run("");
-            Run("", "/i:" + Path.Combine(_folder, "account.jsconfig"));
+            // A config that another reader holds open, sharing it for reading only, is still read.
+            using (File.Open(Path.Combine(_folder, "account.jsconfig"), FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Equal("", Run("", "/i:" + Path.Combine(_folder, "account.jsconfig")));
             var script = Script("account.js");
 
             Assert.StartsWith("function onLoad() {}", script);
@@ -156,7 +158,7 @@ namespace JSModelGenerator.Tests
         [Fact]
         public void FailedEntityKeepsItsScriptAndOthersGoOn()
         {
-            WriteConfig("a.jsconfig", "<Entity /><Entity EntityName=\"contact\" /><Entity EntityName=\"account\" />");
+            WriteConfig("a.jsconfig", "<Entity /><Entity EntityName=\"contact\" /><Entity EntityName=\"account\" FileName=\"missing\" /><Entity EntityName=\"account\" />");
             File.WriteAllText(Path.Combine(_folder, "contact.js"), "var keep;");
             File.WriteAllText(Path.Combine(_folder, "account.js"), "");
 
@@ -166,6 +168,7 @@ namespace JSModelGenerator.Tests
             Assert.Contains("Could not find entity contact.", output);
             Assert.Equal("var keep;", Script("contact.js"));
             Assert.False(File.Exists(Path.Combine(_folder, "contact.js.bak")));
+            Assert.Contains("Could not find file", output);
             Assert.Contains("// START MODEL GENERATOR", Script("account.js"));
         }
     }
