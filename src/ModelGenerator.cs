@@ -61,9 +61,9 @@ namespace JSModelGenerator
 
                 try
                 {
-                    // An existing .bak is never overwritten, so a backup left by an earlier failed run
-                    // is the one restored on the next failure. File.Copy throws if the script file
-                    // does not exist, and only this entity fails.
+                    // An existing .bak is never overwritten, so a backup left by an earlier failed
+                    // run is the one restored on the next failure. File.Copy throws if the script
+                    // file does not exist, and only this entity fails.
                     if (!System.IO.File.Exists(backupTxtPath))
                         System.IO.File.Copy(filePath, backupTxtPath);
 
