@@ -331,8 +331,6 @@ namespace JSModelGenerator
         /// </summary>
         private void GenerateFields(StreamWriter sw, string type, IEnumerable<string> values, bool generateArrays)
         {
-            // This local is unused. The cleaned names are computed again below.
-            IEnumerable<string> cleanValues = CleanValues(values);
             _source.Append(BASE_OBJECT + "." + type + ".Ids={};");
 
             string arrayName = type.ToLower() + "Ids";
